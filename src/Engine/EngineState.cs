@@ -1,0 +1,3 @@
+namespace rpGUARD.Engine;
+
+public enum EngineState { Stopped, Running, Faulted }

@@ -1,0 +1,3 @@
+namespace rpGUARD.Telemetry;
+
+public enum LogLevel { Info, Warn, Block, Error }
