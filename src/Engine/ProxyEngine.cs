@@ -9,6 +9,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Connections;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
@@ -16,13 +17,15 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using rpGUARD.Ml;
 using rpGUARD.Models;
+using rpGUARD.Security;
 using rpGUARD.Telemetry;
 using Yarp.ReverseProxy.Forwarder;
 
 /// <summary>
 /// The proxy: Kestrel listeners, host and path routing, and forwarding to a load-balanced backend
-/// through YARP's forwarder.
+/// through YARP's forwarder. The protections run before routing, cheapest first.
 /// </summary>
 public sealed class ProxyEngine
 {
@@ -41,6 +44,15 @@ public sealed class ProxyEngine
     private IHttpForwarder? _forwarder;
     private HealthChecker? _health;
     private CancellationTokenSource? _healthStop;
+    private DDoSGuard _ddos = new(new DDoSConfig());
+    private bool _earlyDataReject;
+    private GeoService _geo = new(new GeoConfig());
+    private RateLimiter? _rateLimit;
+    private Dictionary<PathRoute, RateLimiter> _pathLimits = new();
+    private Honeypot _honeypot = new(new HoneypotConfig());
+    private WafEngine _waf = new(new WafConfig());
+    private bool _wafBlocks;
+    private MlConfig _ml = new();
 
     public ProxyEngine(EventLog log) => _log = log;
 
@@ -66,6 +78,21 @@ public sealed class ProxyEngine
             _health.Start(up, lb, _healthStop.Token);
         }
         Upstreams = pools;
+
+        // A section missing from the file runs with its class's defaults.
+        var ddos = cfg.Ddos ?? new DDoSConfig();
+        _ddos = new DDoSGuard(ddos);
+        _earlyDataReject = ddos.EarlyDataReject;
+        _geo = new GeoService(cfg.Geo ?? new GeoConfig());
+        _rateLimit = RateSpec.Parse(cfg.RateLimit) is { } rate ? new RateLimiter(rate) : null;
+        _pathLimits = new Dictionary<PathRoute, RateLimiter>();
+        foreach (var rule in cfg.Routes.SelectMany(r => r.Paths))
+            if (RateSpec.Parse(rule.RateLimit) is { } spec) _pathLimits[rule] = new RateLimiter(spec);
+        _honeypot = new Honeypot(cfg.Honeypot ?? new HoneypotConfig());
+        var waf = cfg.Waf ?? new WafConfig();
+        _waf = new WafEngine(waf);
+        _wafBlocks = IsBlockMode(waf.Mode);
+        _ml = cfg.Ml ?? new MlConfig();
 
         try
         {
@@ -102,7 +129,7 @@ public sealed class ProxyEngine
         State = EngineState.Stopped;
     }
 
-    private static void ConfigureKestrel(KestrelServerOptions k, ProxyConfig cfg)
+    private void ConfigureKestrel(KestrelServerOptions k, ProxyConfig cfg)
     {
         var ddos = cfg.Ddos ?? new DDoSConfig();
         if (ddos.MaxConcurrentStreams is { } streams) k.Limits.Http2.MaxStreamsPerConnection = streams;
@@ -112,6 +139,8 @@ public sealed class ProxyEngine
         {
             k.ListenAnyIP(listen.Port, lo =>
             {
+                // Before TLS, so a refused connection costs no handshake.
+                lo.Use(next => conn => AdmitAsync(conn, next));
                 if (listen.Tls is { } tls) lo.UseHttps(Https(tls));
             });
         }
@@ -138,6 +167,21 @@ public sealed class ProxyEngine
         return X509CertificateLoader.LoadPkcs12(pem.Export(X509ContentType.Pkcs12), null);
     }
 
+    private async Task AdmitAsync(ConnectionContext conn, ConnectionDelegate next)
+    {
+        var ip = (conn.RemoteEndPoint as IPEndPoint)?.Address.ToString() ?? "";
+        var refusal = _ddos.IsJailed(ip) ? "ddos-jail" : _ddos.TryBeginConnection(ip) ? null : "conn-limit";
+        if (refusal is not null)
+        {
+            // Returning without calling next closes the connection.
+            Metrics.RecordBlocked(refusal);
+            _log.Block(refusal, $"{ip} connection closed");
+            return;
+        }
+        try { await next(conn); }
+        finally { _ddos.EndConnection(ip); }
+    }
+
     private async Task HandleAsync(HttpContext ctx)
     {
         Metrics.RecordRequest();
@@ -152,12 +196,93 @@ public sealed class ProxyEngine
         }
 
         var path = req.Path.Value ?? "/";
+        var ip = ctx.Connection.RemoteIpAddress;
+        var ipText = ip?.ToString() ?? "";
+        var userAgent = req.Headers.UserAgent.ToString();
+        // An IP can be jailed while its connection is already open.
+        if (_ddos.IsJailed(ipText))
+        {
+            Refuse(ctx, StatusCodes.Status403Forbidden, "ddos-jail", "jailed");
+            return;
+        }
+        if (_ddos.ShouldShed())
+        {
+            Refuse(ctx, StatusCodes.Status503ServiceUnavailable, "memory-shed", "working set");
+            return;
+        }
+        if (_earlyDataReject && req.Headers["Early-Data"] == "1")
+        {
+            // A replayable request: the client sends it again once its handshake is complete.
+            ctx.Response.StatusCode = 425; // Too Early
+            return;
+        }
+        if (ip is not null && _geo.IsBlocked(ip))
+        {
+            Refuse(ctx, StatusCodes.Status403Forbidden, "geo", "cidr");
+            return;
+        }
+        if (_rateLimit is not null && !_rateLimit.Allow(ipText, RateLimiter.PathClass(path)))
+        {
+            Refuse(ctx, StatusCodes.Status429TooManyRequests, "rate-limit", _cfg.RateLimit!);
+            return;
+        }
+
+        var trap = _honeypot.Evaluate(path);
+        if (trap != HoneypotResult.Pass)
+        {
+            // The labyrinth answers 200, so a crawler keeps following its links.
+            Refuse(ctx, trap == HoneypotResult.Labyrinth ? StatusCodes.Status200OK : StatusCodes.Status403Forbidden, "honeypot", $"trap {_honeypot.MatchedTrap}");
+            Strike(ipText);
+            if (trap == HoneypotResult.Labyrinth)
+            {
+                ctx.Response.ContentType = "text/html";
+                await ctx.Response.WriteAsync(Honeypot.LabyrinthBody(path));
+            }
+            else if (trap == HoneypotResult.Tarpit)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(_honeypot.TarpitSeconds), ctx.RequestAborted);
+            }
+            return;
+        }
+
+        var verdict = _waf.Inspect(path + req.QueryString, userAgent, req.Headers.Referer.ToString());
+        if (verdict.Matched)
+        {
+            Strike(ipText);
+            if (_wafBlocks)
+            {
+                Refuse(ctx, StatusCodes.Status403Forbidden, "waf", verdict.Rule);
+                return;
+            }
+            _log.Warn("waf", Describe(ctx, verdict.Rule));
+        }
+
+        if (_ml.Enabled)
+        {
+            var score = AnomalyScorer.Score(FeatureExtractor.Extract(req.Method, path, req.QueryString.Value ?? "", req.Headers.Count, userAgent));
+            if (score >= _ml.Threshold)
+            {
+                if (IsBlockMode(_ml.Mode))
+                {
+                    Refuse(ctx, StatusCodes.Status403Forbidden, "ml", $"score {score:0.00}");
+                    return;
+                }
+                _log.Warn("ml", Describe(ctx, $"score {score:0.00}"));
+            }
+        }
+
         var route = _cfg.Routes.FirstOrDefault(r => string.Equals(r.Host, req.Host.Host, StringComparison.OrdinalIgnoreCase));
         // The longest matching prefix wins, so "/api/v2" takes precedence over "/api" and "/".
         var rule = route?.Paths.Where(p => path.StartsWith(p.Path, StringComparison.Ordinal)).MaxBy(p => p.Path.Length);
         if (rule is null)
         {
             ctx.Response.StatusCode = StatusCodes.Status404NotFound;
+            return;
+        }
+
+        if (_pathLimits.TryGetValue(rule, out var limiter) && !limiter.Allow(ipText, rule.Path))
+        {
+            Refuse(ctx, StatusCodes.Status429TooManyRequests, "rate-limit-path", $"{rule.Path} {rule.RateLimit}");
             return;
         }
 
@@ -185,5 +310,30 @@ public sealed class ProxyEngine
         {
             backend.EndRequest();
         }
+    }
+
+    private static bool IsBlockMode(string mode) => string.Equals(mode, "block", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Counts the refusal under its dashboard reason, logs it and sets the answer's status.</summary>
+    private void Refuse(HttpContext ctx, int status, string reason, string rule)
+    {
+        Metrics.RecordBlocked(reason);
+        _log.Block(reason, Describe(ctx, rule));
+        ctx.Response.StatusCode = status;
+    }
+
+    /// <summary>Who, what and which rule, with the request's JA4H fingerprint.</summary>
+    private static string Describe(HttpContext ctx, string rule)
+    {
+        var req = ctx.Request;
+        var ja4h = Ja4h.Compute(req.Method, req.Protocol,
+            req.Headers.Select(h => KeyValuePair.Create(h.Key, h.Value.ToString())), req.Headers.AcceptLanguage.ToString());
+        return $"{ctx.Connection.RemoteIpAddress} {req.Path}{req.QueryString} {rule} ja4h={ja4h}";
+    }
+
+    /// <summary>A strike that jails the IP is logged with the jail's length.</summary>
+    private void Strike(string ip)
+    {
+        if (_ddos.Strike(ip)) _log.Block("ddos", $"{ip} jailed for {_ddos.JailCooldown.TotalSeconds:0}s");
     }
 }

@@ -26,6 +26,8 @@ public sealed class DDoSGuard
         _jailCooldown = TimeSpan.FromSeconds(cfg.JailCooldownSeconds ?? 300);
     }
 
+    public TimeSpan JailCooldown => _jailCooldown;
+
     /// <summary>True while the source IP is parked. Checked before any routing so the
     /// packet is dropped as early and cheaply as possible; expired jails self-heal.</summary>
     public bool IsJailed(string ip)

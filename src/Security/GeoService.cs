@@ -50,8 +50,9 @@ public sealed class GeoService
 
     private static bool InNetwork(IPAddress ip, IPAddress net, int bits)
     {
-        // An IPv4 range never matches an IPv6 address, including IPv4-mapped ones, because the
-        // address families differ.
+        // A dual-mode listener reports IPv4 clients as IPv4-mapped IPv6 addresses; those compare
+        // as the IPv4 address they hold. Other mixes of families never match.
+        if (ip.IsIPv4MappedToIPv6 && net.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) ip = ip.MapToIPv4();
         if (ip.AddressFamily != net.AddressFamily) return false;
         var a = ip.GetAddressBytes();
         var b = net.GetAddressBytes();
