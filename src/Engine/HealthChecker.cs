@@ -2,6 +2,7 @@ namespace rpGUARD.Engine;
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -85,12 +86,13 @@ public sealed class HealthChecker
         {
             // "ms" is checked before 's', otherwise "500ms" would be read as "500m" seconds and
             // fail.
-            if (s.EndsWith("ms")) return TimeSpan.FromMilliseconds(double.Parse(s[..^2]));
-            if (s.EndsWith('s')) return TimeSpan.FromSeconds(double.Parse(s[..^1]));
-            if (s.EndsWith('m')) return TimeSpan.FromMinutes(double.Parse(s[..^1]));
-            if (s.EndsWith('h')) return TimeSpan.FromHours(double.Parse(s[..^1]));
-            // A bare number means seconds; "30" gives 30 s. Parsing uses the current culture.
-            return TimeSpan.FromSeconds(double.Parse(s));
+            if (s.EndsWith("ms")) return TimeSpan.FromMilliseconds(double.Parse(s[..^2], CultureInfo.InvariantCulture));
+            if (s.EndsWith('s')) return TimeSpan.FromSeconds(double.Parse(s[..^1], CultureInfo.InvariantCulture));
+            if (s.EndsWith('m')) return TimeSpan.FromMinutes(double.Parse(s[..^1], CultureInfo.InvariantCulture));
+            if (s.EndsWith('h')) return TimeSpan.FromHours(double.Parse(s[..^1], CultureInfo.InvariantCulture));
+            // A bare number means seconds; "30" gives 30 s. Parsing uses the invariant culture, so
+            // "0.5s" reads the same on a French system.
+            return TimeSpan.FromSeconds(double.Parse(s, CultureInfo.InvariantCulture));
         }
         catch (Exception)
         {

@@ -227,11 +227,11 @@ public sealed class ProxyEngine
             return;
         }
 
-        var trap = _honeypot.Evaluate(path);
+        var trap = _honeypot.Evaluate(path, out var matchedTrap);
         if (trap != HoneypotResult.Pass)
         {
             // The labyrinth answers 200, so a crawler keeps following its links.
-            Refuse(ctx, trap == HoneypotResult.Labyrinth ? StatusCodes.Status200OK : StatusCodes.Status403Forbidden, "honeypot", $"trap {_honeypot.MatchedTrap}");
+            Refuse(ctx, trap == HoneypotResult.Labyrinth ? StatusCodes.Status200OK : StatusCodes.Status403Forbidden, "honeypot", $"trap {matchedTrap}");
             Strike(ipText);
             if (trap == HoneypotResult.Labyrinth)
             {

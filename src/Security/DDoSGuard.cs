@@ -79,6 +79,7 @@ public sealed class DDoSGuard
             // At the cap the count is left unchanged, so a refused connection must not call
             // EndConnection.
             if (v >= _perIp) { ok = false; return v; }
+            ok = true;
             return v + 1;
         });
         return ok;

@@ -19,14 +19,11 @@ public sealed class Honeypot
 
     public int TarpitSeconds => _cfg.TarpitSeconds;
 
-    /// <summary>The trap path that matched, for logging and DDoS strikes.</summary>
-    public string? MatchedTrap { get; private set; }
-
-    public HoneypotResult Evaluate(string path)
+    /// <param name="matchedTrap">The trap path that matched, for logging and DDoS strikes. An out
+    /// value rather than instance state, as one instance serves concurrent requests.</param>
+    public HoneypotResult Evaluate(string path, out string? matchedTrap)
     {
-        // The result is kept in instance state, so an instance shared between concurrent requests
-        // can report another request's trap.
-        MatchedTrap = null;
+        matchedTrap = null;
         if (!_cfg.Enabled) return HoneypotResult.Pass;
         foreach (var trap in _cfg.Traps)
         {
@@ -35,7 +32,7 @@ public sealed class Honeypot
             // starts the same way.
             if (path.StartsWith(trap, StringComparison.OrdinalIgnoreCase))
             {
-                MatchedTrap = trap;
+                matchedTrap = trap;
                 // Any Action value it does not recognise, including "block", falls back to Block.
                 return _cfg.Action.ToLowerInvariant() switch
                 {

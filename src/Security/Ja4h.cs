@@ -25,10 +25,10 @@ public static class Ja4h
         foreach (var (k, _) in headers)
         {
             var lower = k.ToLowerInvariant();
-            // Cookie and Referer set the c/r flags but only Referer is counted and hashed; Cookie
-            // is excluded so changing its presence alone alters just one letter.
+            // Cookie and Referer only set the c/r flags and are neither counted nor hashed, so
+            // changing their presence alone alters just one letter.
             if (lower == "cookie") { hasCookie = true; continue; }
-            if (lower == "referer") hasReferer = true;
+            if (lower == "referer") { hasReferer = true; continue; }
             // Pseudo-headers such as :authority are skipped, so HTTP/2 and HTTP/1.1 requests with
             // the same real headers hash alike.
             if (lower.StartsWith(':')) continue;

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 
 namespace rpGUARD.Security;
 
@@ -25,9 +26,9 @@ public sealed class RateSpec
         if (string.IsNullOrWhiteSpace(spec)) return null;
         var parts = spec.Split('/', StringSplitOptions.TrimEntries);
         if (parts.Length != 2) return null;
-        // double.TryParse uses the current culture, so "1.5/s" can fail or misparse where the
-        // decimal separator is a comma.
-        if (!double.TryParse(parts[0], out var count) || count <= 0) return null;
+        // The invariant culture reads "1.5/s" the same on every system, whatever its decimal
+        // separator.
+        if (!double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var count) || count <= 0) return null;
         double windowSeconds = parts[1].ToLowerInvariant() switch
         {
             "s" or "sec" or "second" or "seconds" => 1,

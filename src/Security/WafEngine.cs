@@ -83,6 +83,7 @@ public sealed class WafEngine
         if (!_cfg.Enabled) return WafVerdict.Clean;
 
         var decoded = SafeDecode(requestTarget);
+        var decodedReferer = SafeDecode(referer);
 
         foreach (var (tag, rx) in _rules)
         {
@@ -93,8 +94,8 @@ public sealed class WafEngine
                 if (rx.IsMatch(userAgent)) return new WafVerdict { Matched = true, Rule = tag };
                 continue;
             }
-            // The Referer is matched raw, without decoding, unlike the request target.
-            if (rx.IsMatch(decoded) || rx.IsMatch(referer))
+            // The Referer is decoded like the target, so an encoded payload there is caught too.
+            if (rx.IsMatch(decoded) || rx.IsMatch(decodedReferer))
                 return new WafVerdict { Matched = true, Rule = tag };
         }
         return WafVerdict.Clean;

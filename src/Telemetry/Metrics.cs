@@ -23,10 +23,19 @@ public sealed class Metrics
     public long Forwarded => Interlocked.Read(ref _forwarded);
     public long Blocked => Interlocked.Read(ref _blocked);
     /// <summary>
-    /// The gauge only updates when a request arrives, so after traffic stops it keeps showing the
-    /// last published rate.
+    /// Rolls only happen when a request arrives, so once the window is over a second old the gauge
+    /// reads what a roll would publish now, and falls to zero when traffic stops.
     /// </summary>
-    public double RequestsPerSecond => Volatile.Read(ref _rps);
+    public double RequestsPerSecond
+    {
+        get
+        {
+            var elapsed = TimeSpan.FromTicks(DateTime.UtcNow.Ticks - Volatile.Read(ref _windowStartTicks));
+            return elapsed.TotalSeconds >= 1.0
+                ? Interlocked.Read(ref _windowCount) / elapsed.TotalSeconds
+                : Volatile.Read(ref _rps);
+        }
+    }
     public DateTime? StartedAtUtc { get; set; }
 
     public void RecordRequest()
@@ -35,17 +44,16 @@ public sealed class Metrics
         Interlocked.Increment(ref _windowCount);
 
         // The window start is read without a lock, so several threads can see an expired window at
-        // once; only the first Exchange gets the real count and the others publish a near-zero
-        // rate.
+        // once; only the one whose compare-exchange moves the start rolls it and publishes.
         var startTicks = Volatile.Read(ref _windowStartTicks);
-        var elapsed = TimeSpan.FromTicks(DateTime.UtcNow.Ticks - startTicks);
-        if (elapsed.TotalSeconds >= 1.0)
+        var nowTicks = DateTime.UtcNow.Ticks;
+        var elapsed = TimeSpan.FromTicks(nowTicks - startTicks);
+        if (elapsed.TotalSeconds >= 1.0 && Interlocked.CompareExchange(ref _windowStartTicks, nowTicks, startTicks) == startTicks)
         {
             // Roll the window: publish this window's count, then start counting fresh.
             // A request racing the reset simply lands in the new window — acceptable noise
             // for a gauge.
             var count = Interlocked.Exchange(ref _windowCount, 0);
-            Volatile.Write(ref _windowStartTicks, DateTime.UtcNow.Ticks);
             // The rate divides by the real elapsed time rather than one second, because a quiet
             // period stretches the window, for example 30 requests over 3 seconds gives 10 per
             // second.

@@ -53,11 +53,15 @@ public partial class UpstreamsView : UserControl
     }
 
     /// <summary>
-    /// The default name counts the items, so it can repeat an existing name after a removal, for
-    /// example three upstreams, remove one, and add gives "backend-3" again.
+    /// The default name is the first free "backend-N": routes name upstreams and the engine keys
+    /// them by name, so a repeat after a removal would merge two pools.
     /// </summary>
-    private void OnAddUpstream(object sender, RoutedEventArgs e) =>
-        _state.Config.Upstreams.Add(new Upstream { Name = "backend-" + (_state.Config.Upstreams.Count + 1) });
+    private void OnAddUpstream(object sender, RoutedEventArgs e)
+    {
+        var n = 1;
+        while (_state.Config.Upstreams.Any(u => u.Name == "backend-" + n)) n++;
+        _state.Config.Upstreams.Add(new Upstream { Name = "backend-" + n });
+    }
 
     private void OnRemoveUpstream(object sender, RoutedEventArgs e)
     {
