@@ -18,13 +18,13 @@ public partial class MainWindow : Window
         VersionValue.Text = typeof(MainWindow).Assembly.GetName().Version?.ToString();
         // The web host holds the process open until it is stopped.
         Closed += (_, _) => _state.Engine.Stop();
-        Show(_view);
+        ShowView(_view);
     }
 
-    private void OnNav(object sender, RoutedEventArgs e) => Show((string)((Button)sender).Tag);
+    private void OnNav(object sender, RoutedEventArgs e) => ShowView((string)((Button)sender).Tag);
 
     /// <summary>Views read the configuration when built, so each visit builds a new one.</summary>
-    private void Show(string view)
+    private void ShowView(string view)
     {
         _view = view;
         AboutPanel.Visibility = view == "Nav_About" ? Visibility.Visible : Visibility.Collapsed;
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
     private void OnReload(object sender, RoutedEventArgs e)
     {
         _state.Reload();
-        Show(_view);
+        ShowView(_view);
     }
 
     private void OnLanguage(object sender, RoutedEventArgs e) => Loc.Current.Toggle();

@@ -100,7 +100,7 @@ public sealed class ProxyEngine
             // Events go to the engine's own log; Kestrel's console output has no reader in a window.
             builder.Logging.ClearProviders();
             builder.Services.AddHttpForwarder();
-            builder.WebHost.ConfigureKestrel(k => ConfigureKestrel(k, cfg));
+            builder.WebHost.ConfigureKestrel(k => ConfigureKestrel(k, cfg.Listen, ddos));
             _app = builder.Build();
             _app.Run(HandleAsync);
             _forwarder = _app.Services.GetRequiredService<IHttpForwarder>();
@@ -129,13 +129,12 @@ public sealed class ProxyEngine
         State = EngineState.Stopped;
     }
 
-    private void ConfigureKestrel(KestrelServerOptions k, ProxyConfig cfg)
+    private void ConfigureKestrel(KestrelServerOptions k, IEnumerable<ListenConfig> listeners, DDoSConfig ddos)
     {
-        var ddos = cfg.Ddos ?? new DDoSConfig();
         if (ddos.MaxConcurrentStreams is { } streams) k.Limits.Http2.MaxStreamsPerConnection = streams;
         if (ddos.MaxHeaderBytes is { } headerBytes) k.Limits.MaxRequestHeadersTotalSize = headerBytes;
         if (ddos.SlowlorisSeconds is { } seconds) k.Limits.RequestHeadersTimeout = TimeSpan.FromSeconds(seconds);
-        foreach (var listen in cfg.Listen)
+        foreach (var listen in listeners)
         {
             k.ListenAnyIP(listen.Port, lo =>
             {

@@ -18,7 +18,7 @@ public sealed class MetricsTests
     }
 
     [Fact]
-    public void ConcurrentRollsPublishTheWindowsRealRate()
+    public async Task ConcurrentRollsPublishTheWindowsRealRate()
     {
         var metrics = new Metrics();
         var until = DateTime.UtcNow.AddSeconds(3.3);
@@ -34,7 +34,7 @@ public sealed class MetricsTests
         });
         // Two threads find each expired window at once.
         Parallel.For(0, 2, _ => { while (DateTime.UtcNow < until) metrics.RecordRequest(); });
-        sampler.Wait();
+        await sampler;
         Assert.True(lowest > 1000, lowest.ToString());
     }
 }

@@ -110,7 +110,7 @@ public sealed class ProtectionTests
     }
 
     [Fact]
-    public async Task EarlyDataAndMemoryPressureAreRefused()
+    public async Task EarlyDataMemoryPressureAndOversizedHeadersAreRefused()
     {
         await using var backend = await TestBackend.StartAsync("a");
         using var proxy = new Proxy();
@@ -124,6 +124,12 @@ public sealed class ProtectionTests
         proxy.Start();
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await proxy.GetAsync("/")).StatusCode);
         Assert.Equal(1, proxy.Metrics.BlocksFor("memory-shed"));
+
+        proxy.State.Config.Ddos = new DDoSConfig { MaxHeaderBytes = 512 };
+        proxy.Start();
+        var oversized = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{proxy.Port}/");
+        oversized.Headers.Add("X-Pad", new string('x', 1024));
+        Assert.Equal(HttpStatusCode.RequestHeaderFieldsTooLarge, (await proxy.Client.SendAsync(oversized)).StatusCode);
         Assert.Equal(0, backend.Hits);
     }
 
