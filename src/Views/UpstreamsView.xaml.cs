@@ -54,7 +54,7 @@ public partial class UpstreamsView : UserControl
 
     /// <summary>
     /// The default name is the first free "backend-N": routes name upstreams and the engine keys
-    /// them by name, so a repeat after a removal would merge two pools.
+    /// them by name, so a repeat after a removal would leave one of the two pools unreachable.
     /// </summary>
     private void OnAddUpstream(object sender, RoutedEventArgs e)
     {
