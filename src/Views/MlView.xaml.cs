@@ -33,8 +33,8 @@ public partial class MlView : UserControl
         // Blank or whitespace mode falls back to "log"; any other text is stored trimmed without
         // validation.
         ml.Mode = string.IsNullOrWhiteSpace(MlMode.Text) ? "log" : MlMode.Text.Trim();
-        // Invariant culture matches how Populate formats the value, so "0.75" round-trips in every
-        // locale; unparsable text keeps the previous threshold.
+        // Invariant culture matches how the constructor formats the value, so "0.75" round-trips in
+        // every locale; unparsable text keeps the previous threshold.
         if (double.TryParse(MlThreshold.Text.Trim(), NumberStyles.Float,
                 CultureInfo.InvariantCulture, out var t))
             ml.Threshold = t;
